@@ -75,7 +75,7 @@ namespace TorlaRia.Service
 
         }
 
-        private void Supersc_SessionClosed(WebSocketSession session, CloseReason Value)
+        private void Supersc_SessionClosed(WebSocketSession session, SuperSocket.SocketBase.CloseReason Value)
         {
         }
         private void Supersc_NewMessageReceived(WebSocketSession session, string Value)
