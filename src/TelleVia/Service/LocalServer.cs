@@ -294,7 +294,7 @@ namespace TelleVia.Service
             GlobalClass.secilenservis = MyIni.Read("LisansServerName", "value");
             string ssx = LisansGetirClass.LisansReadApi();
 
-            if (ssx.Equals("error"))
+            if (ssx.Contains("ApiError"))
             {
                 data = ssx;
                 returnJson["controlkey"] = "error-100";

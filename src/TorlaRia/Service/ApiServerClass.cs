@@ -84,7 +84,7 @@ namespace TorlaRia.Service
             if(Value.IndexOf("GetFullData") > -1)
             {
                 var sonuc = TelleVia.LisansGetirClass.LisansReadApi();
-                if (sonuc.Equals("error"))
+                if (sonuc.Contains("ApiError"))
                 {
                     session.Send("GetFullDataError<>#<>"+ GlobalClass.secilenservis + "<>#<>" + TelleVia.LisansGetirClass.ErrorStr);
                 }
