@@ -240,9 +240,9 @@ namespace TelleVia.Service
         private static string UpdateFolderPath(string folder, string fileName)
         {
             string baseFull = Path.GetFullPath(folder + "\\");
-            if (!baseFull.EndsWith("\\"))
+            if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                baseFull += "\\";
+                baseFull += Path.DirectorySeparatorChar;
             }
             string full = Path.GetFullPath(folder + "\\" + fileName);
             return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase) && full.Length > baseFull.Length ? full : null;
