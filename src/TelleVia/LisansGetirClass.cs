@@ -24,13 +24,13 @@ namespace TelleVia
         }
         public static string LisansReadApi()
         {
-            lisansurl();
+            new TorlaRia.Global.LisansClass().lisansurl();
             if (File.Exists(System.IO.Path.GetDirectoryName(Application.ExecutablePath) + "\\Lisans.solretor"))
             {
                 try
                 {
                     string encrypted_data = File.ReadAllText(System.IO.Path.GetDirectoryName(Application.ExecutablePath) + "\\Lisans.solretor");
-                    string data = SolretorCryptLibrary.SirelemeClass.Sifrecoz(encrypted_data, CryptKey, SolretorCryptLibrary.SirelemeClass.Algorithm.RC2, SolretorCryptLibrary.SirelemeClass.EncodingType.ToBase64);
+                    string data = SolretorCryptLibrary.SirelemeClass.Sifrecoz(encrypted_data, "LICENSE_FILE_KEY", SolretorCryptLibrary.SirelemeClass.Algorithm.X3DES, SolretorCryptLibrary.SirelemeClass.EncodingType.Base64String);
 
                     var jdata = JObject.Parse(data);
                     foreach (var rarray in jdata["Table2"])
@@ -63,7 +63,7 @@ namespace TelleVia
 
                 var jObject = JObject.Parse(sql_result);
 
-                var encrypted_data = SolretorCryptLibrary.SirelemeClass.Sifrele(sql_result, CryptKey, SolretorCryptLibrary.SirelemeClass.Algorithm.RC2, SolretorCryptLibrary.SirelemeClass.EncodingType.ToBase64);
+                var encrypted_data = SolretorCryptLibrary.SirelemeClass.Sifrele(sql_result, "LICENSE_FILE_KEY", SolretorCryptLibrary.SirelemeClass.Algorithm.X3DES, SolretorCryptLibrary.SirelemeClass.EncodingType.Base64String);
                 File.WriteAllText(System.IO.Path.GetDirectoryName(Application.ExecutablePath) + "\\Lisans.solretor", encrypted_data);
 
                 GlobalClass.LisansData = sql_result;
