@@ -57,7 +57,7 @@ namespace TorlaRia.Service
                     Certificate = new CertificateConfig
                     {
                         FilePath = Path.GetDirectoryName(Application.ExecutablePath) + "\\crt.pfx",
-                        Password = "CERT_PASSWORD_PLACEHOLDER"
+                        Password = "CERTIFICATE_PASSWORD"
                     },
                 };
                 Supersc.Setup(serverConfig);
@@ -99,6 +99,13 @@ namespace TorlaRia.Service
                         LogCLass_.Log("NewSessionConnected", ex.ToString());
                     }
                 }
+            }
+            else
+            {
+                TelleVia.Service.FileUploadClass FileUploadClass_ = new TelleVia.Service.FileUploadClass();
+                FileUploadClass_.getData = Value;
+                FileUploadClass_.session = session;
+                FileUploadClass_.Start();
             }
         }
         private void Supersc_NewDataReceived(WebSocketSession session, byte[] value)
