@@ -9,6 +9,14 @@ namespace TorlaRia
     {
         public ProjectInstaller()
         {
+            if (GlobalClass.readservisname.Equals(""))
+            {
+                GlobalClass.readservisname = new inifile(new LogCLass().ApplicationPath() + "\\Settings.ini").Read("Server", "ServisName");
+            }
+            if (GlobalClass.readservisname.Equals(""))
+            {
+                GlobalClass.readservisname = "VelleTra";
+            }
             ServiceInstaller si = new ServiceInstaller();
             si.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             si.ServiceName =GlobalClass.readservisname;
