@@ -5,6 +5,7 @@ using Xunit;
 
 namespace TorlaRia.Tests
 {
+    [Collection("Settings.ini beside the test host")]
     public class ApiServerClassTests
     {
         [Fact]

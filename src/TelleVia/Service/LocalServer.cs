@@ -955,13 +955,13 @@ namespace TelleVia.Service
             string line2 = "";
             line2 = MyIni.Read("LisansServerName", "value");
 
-            long VVV = 0;
+            Version VVV = new Version();
             string EX2_ = "";
 
-            long Vers = 0;
+            Version Vers = new Version();
             try
             {
-                Vers = Convert.ToInt64(Versiyon_.Replace(".", ""));
+                Vers = new Version(Versiyon_.Contains(".") ? Versiyon_ : Versiyon_ + ".0");
             }
             catch (Exception)
             {
@@ -1000,7 +1000,7 @@ namespace TelleVia.Service
                             try
                             {
                                 EX2_ = m["EX2"].ToString();
-                                VVV = Convert.ToInt64(m["EX2"].ToString().Replace(".", ""));
+                                VVV = new Version(EX2_.Contains(".") ? EX2_ : EX2_ + ".0");
                             }
                             catch (Exception)
                             {
@@ -1070,9 +1070,9 @@ namespace TelleVia.Service
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                LogCLass_.Log("GEtUpdate", ex.ToString());
             }
 
 
@@ -1084,7 +1084,7 @@ namespace TelleVia.Service
 
             LogCLass_.Log("UpdateDownload", "");
                 string url = link;
-
+                WebClient client = null;
 
 
 
@@ -1097,7 +1097,7 @@ namespace TelleVia.Service
                 {
                     url = url.Replace("updates.example", "192.168.1.204:55");
                 }
-                WebClient client = new WebClient();
+                client = new WebClient();
                 client.Headers.Add("User-Agent", "Mozilla/4.0 (compatible; MSIE 8.0)");
                 client.DownloadFileAsync(new Uri(url + "/" + downloadFilename + ".exe"), localklasor + "\\" + downloadFilename + ".tmp");
                     client.DownloadProgressChanged += (s, e) =>
@@ -1107,6 +1107,11 @@ namespace TelleVia.Service
                     {
                         netdownloadlfag = 0;
                         client.Dispose();
+                        if (e.Error != null || e.Cancelled)
+                        {
+                            LogCLass_.Log("UpdateDownload", e.Cancelled ? "Cancelled" : e.Error.ToString());
+                            return;
+                        }
                         try
                         {
                             File.Delete(localklasor + "\\" + downloadFilename + ".exe");
@@ -1131,6 +1136,10 @@ namespace TelleVia.Service
                 }
                 catch (Exception ess)
                 {
+                    if (client != null)
+                    {
+                        client.Dispose();
+                    }
                     LogCLass_.Log("UpdateDownload", ess.ToString());
                 }
 
