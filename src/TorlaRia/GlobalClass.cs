@@ -139,7 +139,7 @@ namespace TorlaRia
 
             for (int i = 0; i < boyut; i++)
             {
-                randomValue = rnd.Next(ascii, ascii + 25);
+                randomValue = rnd.Next(ascii, ascii + 26);
                 harf = Convert.ToChar(randomValue);
                 s += harf.ToString();
             }

@@ -101,6 +101,7 @@ namespace TelleVia.Service
             catch (Exception exx)
             {
                 LogCLass_.Log("ServerStart", exx.ToString());
+                throw;
             }
 
         }

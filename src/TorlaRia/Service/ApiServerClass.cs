@@ -66,6 +66,7 @@ namespace TorlaRia.Service
             catch (Exception ex)
             {
                 LogCLass_.Log("ServerStart", ex.ToString());
+                throw;
             }
         }
 
