@@ -1108,9 +1108,9 @@ namespace TelleVia.Service
                     {
                         netdownloadlfag = 0;
                         client.Dispose();
-                        if (e.Error != null || e.Cancelled)
+                        if (e.Error != null)
                         {
-                            LogCLass_.Log("UpdateDownload", e.Cancelled ? "Cancelled" : e.Error.ToString());
+                            LogCLass_.Log("UpdateDownload", e.Error.ToString());
                             return;
                         }
                         try
