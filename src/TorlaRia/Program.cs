@@ -23,8 +23,7 @@ namespace TorlaRia
             }
             else
             {
-                ServiceBase ServiceBase_ = new ServiceBase();
-                ServiceBase_ = new Service1();
+                ServiceBase ServiceBase_ = new Service1();
                 ServiceBase_.ServiceName = GlobalClass.readservisname;
                 ServiceBase.Run(ServiceBase_);
             }
