@@ -35,7 +35,6 @@ namespace TelleVia.Service
         string localklasor = "";
         public void localklasorAyarla()
         {
-            inifile MyIni = new inifile(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath) + "\\Settings.ini");
            localklasor= MyIni.Read("updateFolder", "path");
             if (localklasor.Equals(""))
             {
@@ -58,7 +57,6 @@ namespace TelleVia.Service
         public void Start()
         {
             localklasorAyarla();
-            inifile MyIni = new inifile(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath) + "\\Settings.ini");
 
             dataset1.DataSetName = "DATA";
             string PortNo = MyIni.Read("Server", "Port");
@@ -149,9 +147,6 @@ namespace TelleVia.Service
 
         public void SendUpdateData(string Data, WebSocketSession session)
         {
-            LogCLass LogCLass_ = new LogCLass();
-            string key = "";
-            string uygulamaAdi = "";
             try
             {
                 JObject jsonObject = JObject.Parse(Data);
@@ -159,8 +154,7 @@ namespace TelleVia.Service
                 if (key_.Equals("downloadapp"))
                 {
 
-                    key = jsonObject["controlkey"].ToString();
-                    uygulamaAdi = jsonObject["downloadfilename"].ToString();
+                    string uygulamaAdi = jsonObject["downloadfilename"].ToString();
 
                     string updateFile = UpdateFolderPath(localklasor, uygulamaAdi + ".exe");
                     if (updateFile == null)
@@ -170,7 +164,7 @@ namespace TelleVia.Service
                     
                     using (Stream stream = File.OpenRead(updateFile))
                     {
-                        byte[] buffer = new byte[0];
+                        byte[] buffer;
                         long streamLenght = stream.Length;
 
                         long downloadProcess = 0;
@@ -201,17 +195,16 @@ namespace TelleVia.Service
                             {
                                 if (downloadProcess > 0)
                                 {
-                                    double newValue = double.Parse(downloadProcess.ToString());
-                                    double newProgress = double.Parse(streamLenght.ToString());
-                                    double newIslem = (newValue / newProgress) * 100;
-                                    int newIslemTruncate = int.Parse(Math.Truncate(newIslem).ToString());
+                                    double progressValue = downloadProcess;
+                                    double progressMax = streamLenght;
+                                    int progressPercent = (int)(progressValue / progressMax * 100);
 
 
                                     JObject jsonObject_ = new JObject();
                                     jsonObject_["controlkey"] = "progress";
-                                    jsonObject_["progressmax"] = newProgress.ToString();
-                                    jsonObject_["progressvalue"] = newValue.ToString();
-                                    jsonObject_["progresspercent"] = newIslemTruncate.ToString();
+                                    jsonObject_["progressmax"] = progressMax.ToString();
+                                    jsonObject_["progressvalue"] = progressValue.ToString();
+                                    jsonObject_["progresspercent"] = progressPercent.ToString();
                                     string gonder = jsonObject_.ToString();
 
                                     session.Send(gonder);
@@ -219,7 +212,7 @@ namespace TelleVia.Service
                             }
                             catch (Exception ies)
                             {
-                                LogCLass_.Log("percentageHesaplama", ies.Message + Environment.NewLine + ies.StackTrace.ToString());
+                                LogCLass_.Log("percentageHesaplama", ies.Message + Environment.NewLine + ies.StackTrace);
                             }
 
 
@@ -231,7 +224,7 @@ namespace TelleVia.Service
             }
             catch (Exception ex)
             {
-                LogCLass_.Log("SendUpdateDataError", ex.Message + Environment.NewLine + ex.StackTrace.ToString());
+                LogCLass_.Log("SendUpdateDataError", ex.Message + Environment.NewLine + ex.StackTrace);
             }
 
 
@@ -940,8 +933,6 @@ namespace TelleVia.Service
 
         public void GEtUpdate(string CIHAZ_, string SERINO_, string UygulamaNo_, string Versiyon_, WebSocketSession session)
         {
-            LogCLass LogCLass_ = new LogCLass();
-
             LogCLass_.Log("GEtUpdate", "");
             dataset1.Tables.Add();
             dataset1.Tables[dataset1.Tables.Count - 1].TableName = "Update";
@@ -950,19 +941,17 @@ namespace TelleVia.Service
             dataset1.Tables[dataset1.Tables.Count - 1].Columns.Add("VERSIYON");
             dataset1.Tables[dataset1.Tables.Count - 1].Columns.Add("URL");
             DataRow dr_;
-            inifile MyIni = new inifile(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath) + "\\Settings.ini");
 
             string UygulamaID = "";
-            string line2 = "";
-            line2 = MyIni.Read("LisansServerName", "value");
+            string servisName = MyIni.Read("LisansServerName", "value");
 
-            Version VVV = new Version();
+            Version yeniVersiyon = new Version();
             string EX2_ = "";
 
-            Version Vers = new Version();
+            Version uygulamaVersiyonu = new Version();
             try
             {
-                Vers = new Version(Versiyon_.Contains(".") ? Versiyon_ : Versiyon_ + ".0");
+                uygulamaVersiyonu = new Version(Versiyon_.Contains(".") ? Versiyon_ : Versiyon_ + ".0");
             }
             catch (Exception)
             {
@@ -988,7 +977,7 @@ namespace TelleVia.Service
                     foreach (var m in rss["Table"])
                     {
 
-                        if (m["TIP"].ToString().Equals("10") && m["ACK"].ToString().Equals(line2))
+                        if (m["TIP"].ToString().Equals("10") && m["ACK"].ToString().Equals(servisName))
                         {
                             UygulamaID = m["ID"].ToString();
                         }
@@ -1001,7 +990,7 @@ namespace TelleVia.Service
                             try
                             {
                                 EX2_ = m["EX2"].ToString();
-                                VVV = new Version(EX2_.Contains(".") ? EX2_ : EX2_ + ".0");
+                                yeniVersiyon = new Version(EX2_.Contains(".") ? EX2_ : EX2_ + ".0");
                             }
                             catch (Exception)
                             {
@@ -1045,7 +1034,7 @@ namespace TelleVia.Service
                 
                 dataset1.Tables[dataset1.Tables.Count - 1].Rows.Add(dr_);
 
-                if (VVV > Vers)
+                if (yeniVersiyon > uygulamaVersiyonu)
                 {
                     dataset1.Tables[dataset1.Tables.Count - 1].Rows[0]["UPDATE"] = "1";
 
@@ -1081,8 +1070,6 @@ namespace TelleVia.Service
 
         public void UpdateDownload(string link, string downloadFilename, WebSocketSession session)
         {
-            LogCLass LogCLass_ = new LogCLass();
-
             LogCLass_.Log("UpdateDownload", "");
                 string url = link;
                 WebClient client = null;
