@@ -30,13 +30,12 @@ namespace TorlaRia.Service
 
         public void Start()
         {
-            inifile inis = new inifile(Path.GetDirectoryName(Application.ExecutablePath) + "\\Settings.ini");
-            string port1_ = inis.Read("Server", "Port");
-            port1_ = port1_.Replace(" ", "");
-            if (port1_.Equals(""))
+            string PortNo = MyIni.Read("Server", "Port");
+            PortNo = PortNo.Replace(" ", "");
+            if (PortNo.Equals(""))
             {
-                port1_ = "7788";
-                inis.Write("Server", "Port", "7788");
+                PortNo = "7788";
+                MyIni.Write("Server", "Port", "7788");
             }
 
             try
@@ -50,7 +49,7 @@ namespace TorlaRia.Service
                 {
                     Name = "Solretor",
                     Ip = "Any",
-                    Port = Int32.Parse(port1_),
+                    Port = Int32.Parse(PortNo),
                     Mode = SocketMode.Tcp,
                     MaxConnectionNumber = 1000,
                     Security = "Tls12",
