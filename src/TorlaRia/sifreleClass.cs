@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -118,10 +116,8 @@ namespace TorlaRia
                 string ReturnValue = "";
                 string toIV = "CHANGEME";
                 string toKey = "CHANGEME";
-                byte[] key = new byte[0];
-                key = UTF8Encoding.UTF8.GetBytes(toKey);
-                byte[] IV = new byte[0];
-                IV = UTF8Encoding.UTF8.GetBytes(toIV);
+                byte[] key = UTF8Encoding.UTF8.GetBytes(toKey);
+                byte[] IV = UTF8Encoding.UTF8.GetBytes(toIV);
                 MemoryStream ms = null;
                 CryptoStream cs = null;
                 byte[] byt = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
@@ -149,14 +145,11 @@ namespace TorlaRia
                 string ReturnValue = "";
                 string toIV = "CHANGEME";
                 string toKey = "CHANGEME";
-                byte[] key = new byte[0];
-                key = UTF8Encoding.UTF8.GetBytes(toKey);
-                byte[] IV = new byte[0];
-                IV = UTF8Encoding.UTF8.GetBytes(toIV);
+                byte[] key = UTF8Encoding.UTF8.GetBytes(toKey);
+                byte[] IV = UTF8Encoding.UTF8.GetBytes(toIV);
                 MemoryStream ms = null;
                 CryptoStream cs = null;
-                byte[] byt = new byte[toDecrypt.Replace(" ", "+").Length];
-                byt = Convert.FromBase64String(toDecrypt.Replace(" ", "+"));
+                byte[] byt = Convert.FromBase64String(toDecrypt.Replace(" ", "+"));
                 using (DESCryptoServiceProvider des = new DESCryptoServiceProvider())
                 {
                     ms = new MemoryStream();
